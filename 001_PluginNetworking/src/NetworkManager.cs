@@ -17,8 +17,8 @@ namespace Plugin.Networking
 
 	public class NetworkManager : BaseSingleton<NetworkManager>
 	{
-		private const string OnlineTestEndpoint = "www.amazon.com";
-		private const int OnlineTestEndpointPort = 80;
+		public static string OnlineTestEndpoint = "www.amazon.com";
+		public static int OnlineTestEndpointPort = 80;
 		private const int OnlineTestTimeOutInSec = 12;
 		
 		public const int FakeUserID = 0;
