@@ -35,6 +35,22 @@ namespace Tests {
                 session.ProductVersionId, session.ProductVersionName, session.ProductSku,
                 session.UserDisplayName, session.SdkLocale}, read);
             Assert.Null(storage.GetGameSession("unknown"));
+
+            // In a local offset with minutes (+05:30) the date keeps them, and one stored before
+            // with the offset's hours alone still reads.
+            var tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+            TimeZoneInfo.ClearCachedData();
+            try {
+                storage.SetGameSession("s2", session);
+                Assert.Equal(session.Created, storage.GetGameSession("s2").Created.ToUniversalTime());
+                _secureStorage.Put(GameSessionStorage.STORAGE_CONTEXT,
+                    new KeyValStorageItem("s2.date", "2026/12/01 18:30:00.1234567+00"));
+                Assert.Equal(session.Created, storage.GetGameSession("s2").Created.ToUniversalTime());
+            } finally {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

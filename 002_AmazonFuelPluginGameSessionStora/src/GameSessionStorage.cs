@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Amazon.Fuel.Common.Contracts;
 using Amazon.Fuel.Common.Logging;
 using Newtonsoft.Json;
@@ -32,10 +33,12 @@ namespace Amazon.Fuel.Plugin.GameSessionStorage {
         public const string KEY_SDK_LOCALE = "sdkLocale";
         public const string STORAGE_CONTEXT = "MCP.Plugin.GameSessionStorage";
         /// <summary>
-        /// Round-trip format for Created: written and parsed with this same pattern, so changing it
-        /// makes every already stored date unreadable by ParseExact.
+        /// Round-trip format for Created, offset minutes included; a date stored before in
+        /// FORMAT_OFFSET_HOURS still parses, and a change to either makes such dates unreadable
+        /// by ParseExact.
         /// </summary>
-        public const string FORMAT = "yyyy/MM/dd HH:mm:ss.fffffffzz";
+        public const string FORMAT = "yyyy/MM/dd HH:mm:ss.fffffffzzz";
+        private const string FORMAT_OFFSET_HOURS = "yyyy/MM/dd HH:mm:ss.fffffffzz";
 
         /// <summary>
         /// Overwrites every field of the session in one Put; null fields are passed through as they
@@ -80,9 +83,9 @@ namespace Amazon.Fuel.Plugin.GameSessionStorage {
                 return null;
             }
 
-            // ParseExact throws if the stored date does not match FORMAT.
+            // ParseExact throws if the stored date matches neither format.
             return new GameSession {
-                Created = DateTime.ParseExact(created,FORMAT,null), 
+                Created = DateTime.ParseExact(created,new[] {FORMAT,FORMAT_OFFSET_HOURS},null,DateTimeStyles.None), 
                 EntitlementId = entitlementId,
                 ProductId = productId,
                 ProductTitle = productTitle,
