@@ -89,6 +89,9 @@ namespace Tests {
 
             _context.GameSession = Session(false, new Dictionary<string, string>());
             Assert.Throws<MissingGameSessionException>(() => provider.GetSecurityProfile());
+
+            _context.GameSession = Session(false, null);
+            Assert.Throws<MissingGameSessionException>(() => provider.GetSecurityProfile());
         }
     }
 }

@@ -12,12 +12,11 @@ namespace Amazon.Fuel.Plugin.GameSessionStorage {
 
         /// <summary>
         /// Throws MissingGameSessionException when there is no current session or its metadata
-        /// lacks a security profile id; a session with null metadata throws on the ContainsKey call
-        /// instead.
+        /// is null or lacks a security profile id.
         /// </summary>
         public SecurityProfileData GetSecurityProfile() {
             var gameSession = _applicationContext.GameSession;
-            if(gameSession == null || !gameSession.GameMetadata.ContainsKey("Amazon_securityProfileId")) {
+            if(gameSession?.GameMetadata == null || !gameSession.GameMetadata.ContainsKey("Amazon_securityProfileId")) {
                 var errorMsg = $"No Game Session available. ProductId: {gameSession?.ProductId}";
                 FuelLog.Warn(errorMsg);
                 throw new MissingGameSessionException(errorMsg);
