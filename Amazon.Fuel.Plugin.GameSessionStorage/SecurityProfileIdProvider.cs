@@ -1,4 +1,3 @@
-using System.Linq;
 using Amazon.Fuel.Common.Contracts;
 using Amazon.Fuel.Common.Logging;
 
@@ -26,7 +25,7 @@ namespace Amazon.Fuel.Plugin.GameSessionStorage {
             // "a,b" replaces it with ["a","b"], without trimming or dropping empty entries.
             var scopes = new[] {"profile:user_id"};
             if(gameSession.GameMetadata.ContainsKey("Amazon_scopes")) {
-                scopes = gameSession.GameMetadata["Amazon_scopes"].Split(',').ToArray();
+                scopes = gameSession.GameMetadata["Amazon_scopes"].Split(',');
             }
             return new SecurityProfileData {SecurityProfileId = securityProfileId, Scopes = scopes};
         }
